@@ -49,6 +49,7 @@ namespace MARS
 		static void MARS2()
 		{
 			string myConnectString = GetConnectStringFromConfigFile();
+			myConnectString += ";multipleactiveresultsets=true";
 
 			System.Data.SqlClient.SqlConnection myConnection = new System.Data.SqlClient.SqlConnection(myConnectString);
 			myConnection.Open();
@@ -83,7 +84,7 @@ namespace MARS
 	
 		static string GetConnectStringFromConfigFile()
 		{
-			return "server=.;integrated security=sspi;database=pubs";
+			return System.Configuration.ConfigurationManager.ConnectionStrings["pubs"].ConnectionString;
 
 		}
 	}
