@@ -78,11 +78,11 @@ namespace SqlServer
 
 		static byte[] Answer(byte type, byte[] body)
 		{
-			MemoryStream reply = new();
-			BinaryWriter writer = new(reply, Encoding.Unicode);
 			// PRELOGIN: version, encryption not supported, MARS on.
 			if (type == 0x12)
 				return new byte[] { 0, 0, 16, 0, 6, 1, 0, 22, 0, 1, 4, 0, 23, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2, 1 };
+			MemoryStream reply = new();
+			BinaryWriter writer = new(reply, Encoding.Unicode);
 			// LOGIN7: LOGINACK for TDS 7.4.
 			if (type == 0x10)
 			{
@@ -121,8 +121,9 @@ namespace SqlServer
 				writer.Write((ushort)reader.FieldCount);
 				for (int i = 0; i < reader.FieldCount; i++)
 				{
-					writer.Write(new byte[] { 0, 0, 0, 0, 1, 0, 0xE7, 0x40, 0x1F, 9, 4, 0xD0, 0, 0x34, (byte)reader.GetName(i).Length });
-					writer.Write(reader.GetName(i).ToCharArray());
+					string name = reader.GetName(i);
+					writer.Write(new byte[] { 0, 0, 0, 0, 1, 0, 0xE7, 0x40, 0x1F, 9, 4, 0xD0, 0, 0x34, (byte)name.Length });
+					writer.Write(name.ToCharArray());
 				}
 				long count = 0;
 				for (; reader.Read(); count++)
@@ -130,8 +131,9 @@ namespace SqlServer
 					writer.Write((byte)0xD1);
 					for (int i = 0; i < reader.FieldCount; i++)
 					{
-						writer.Write((ushort)(reader.GetString(i).Length * 2));
-						writer.Write(reader.GetString(i).ToCharArray());
+						string value = reader.GetString(i);
+						writer.Write((ushort)(value.Length * 2));
+						writer.Write(value.ToCharArray());
 					}
 				}
 				Done(writer, 0x11, count);
