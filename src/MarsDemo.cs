@@ -73,9 +73,9 @@ namespace MARS
 				Console.WriteLine(myReader2[0]);
 			}
 
-			myTransaction1.Commit();
 			myReader1.Close();
 			myReader2.Close();
+			myTransaction1.Commit();
 
 			myCommand1.Dispose();
 			myCommand2.Dispose();

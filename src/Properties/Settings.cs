@@ -10,15 +10,15 @@ namespace MARS.Properties {
                 // first check from each creating an instance.
                 if ((m_Value == null)) {
                     System.Threading.Monitor.Enter(m_SyncObject);
-                    if ((m_Value == null)) {
-                        try {
+                    try {
+                        if ((m_Value == null)) {
                             m_Value = new Settings();
                         }
-                        finally {
-                            // Exit runs in finally so a throwing constructor still releases the
-                            // lock.
-                            System.Threading.Monitor.Exit(m_SyncObject);
-                        }
+                    }
+                    finally {
+                        // Exit runs in finally so a throwing constructor still releases the
+                        // lock.
+                        System.Threading.Monitor.Exit(m_SyncObject);
                     }
                 }
                 return m_Value;
