@@ -55,9 +55,9 @@ namespace MARS
 			myConnection.Open();
 
 			// Both commands must be given this transaction, since the connection has one open.
-			System.Data.SqlClient.SqlTransaction myTransaction1 = myConnection.BeginTransaction();
-			System.Data.SqlClient.SqlCommand myCommand1 = new System.Data.SqlClient.SqlCommand("update_authors_and_getresults", myConnection, myTransaction1);
-			System.Data.SqlClient.SqlCommand myCommand2 = new System.Data.SqlClient.SqlCommand("update_authors_and_getresults", myConnection, myTransaction1);
+			System.Data.SqlClient.SqlTransaction myTransaction = myConnection.BeginTransaction();
+			System.Data.SqlClient.SqlCommand myCommand1 = new System.Data.SqlClient.SqlCommand("update_authors_and_getresults", myConnection, myTransaction);
+			System.Data.SqlClient.SqlCommand myCommand2 = new System.Data.SqlClient.SqlCommand("update_authors_and_getresults", myConnection, myTransaction);
 
 			myCommand1.CommandType = System.Data.CommandType.StoredProcedure;
 			myCommand2.CommandType = System.Data.CommandType.StoredProcedure;
@@ -75,7 +75,7 @@ namespace MARS
 
 			myReader1.Close();
 			myReader2.Close();
-			myTransaction1.Commit();
+			myTransaction.Commit();
 
 			myCommand1.Dispose();
 			myCommand2.Dispose();
